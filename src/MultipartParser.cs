@@ -1,0 +1,49 @@
+using System;
+using System.Linq;
+
+public class MultipartParser
+{
+    public MultipartParser(System.IO.Stream stream, string boundary)
+    {
+        try
+        {
+            Success = false;
+            Boundary = "--" + boundary;
+            System.IO.StreamReader reader = new System.IO.StreamReader(stream);
+
+            // Skips the boundary line and the Content-Disposition line, so the part header layout
+            // must match exactly or the Split below throws.
+            reader.ReadLine();
+            reader.ReadLine();
+            //key <input key=value>
+            Key = reader.ReadLine().Split(' ')[1].Replace("\"", "");
+            //filename <form filename=value>
+            Filename = reader.ReadLine().Split(' ')[1].Replace("\"", "");
+            //empty
+            reader.ReadLine();
+            //File/image contents:
+            System.IO.MemoryStream memstream = new System.IO.MemoryStream();
+            byte[] buffer = new byte[4096];
+            int count;
+
+            //contents
+            while ((count = stream.Read(buffer, 0, buffer.Length)) != 0)
+            {
+                memstream.Write(buffer, 0, count);
+            }
+            FileContents = memstream.ToArray();
+            Success = true;
+
+        }
+        catch
+        {
+            // Any failure, such as a short header line, leaves Success false instead of throwing.
+            Success = false;
+        }
+    }
+    public bool Success { get; private set; }
+    public string Boundary { get; private set; }
+    public string Key { get; private set; }
+    public string Filename { get; private set; }
+    public byte[] FileContents { get; private set; }
+}
