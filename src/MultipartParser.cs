@@ -9,7 +9,7 @@ public class MultipartParser
         {
             Success = false;
             Boundary = "--" + boundary;
-            System.IO.StreamReader reader = new System.IO.StreamReader(stream);
+            System.IO.StreamReader reader = new System.IO.StreamReader(stream, System.Text.Encoding.Latin1);
 
             // Skips the boundary line and the Content-Disposition line, so the part header layout
             // must match exactly or the Split below throws.
@@ -23,13 +23,13 @@ public class MultipartParser
             reader.ReadLine();
             //File/image contents:
             System.IO.MemoryStream memstream = new System.IO.MemoryStream();
-            byte[] buffer = new byte[4096];
+            char[] buffer = new char[4096];
             int count;
 
-            //contents
-            while ((count = stream.Read(buffer, 0, buffer.Length)) != 0)
+            //contents, through the reader so nothing it buffered is lost; Latin1 keeps each byte as it is
+            while ((count = reader.Read(buffer, 0, buffer.Length)) != 0)
             {
-                memstream.Write(buffer, 0, count);
+                memstream.Write(System.Text.Encoding.Latin1.GetBytes(buffer, 0, count));
             }
             FileContents = memstream.ToArray();
             Success = true;

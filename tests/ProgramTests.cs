@@ -47,6 +47,21 @@ public class ProgramTests
     }
 
     [Fact]
+    public void UploadIsSavedWhole()
+    {
+        byte[] file = new byte[3000];
+        new Random(1).NextBytes(file);
+        byte[] header = Encoding.ASCII.GetBytes("--XYZ\r\nContent-Disposition: form-data\r\nkey \"photo\"\r\nfilename \"photo.bin\"\r\n\r\n");
+        byte[] body = new byte[header.Length + file.Length];
+        header.CopyTo(body, 0);
+        file.CopyTo(body, header.Length);
+
+        Assert.Equal(HttpStatusCode.OK, Post(body, "XYZ"));
+        Assert.Equal(file, File.ReadAllBytes("photo.bin"));
+        File.Delete("photo.bin");
+    }
+
+    [Fact]
     public void BadBodiesAreRefusedAndListeningGoesOn()
     {
         string[] bodies =
