@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.Http.Headers;
@@ -11,7 +12,7 @@ using Xunit;
 
 public class ProgramTests
 {
-    const string Json = "{\"eventType\":\"AccessControllerEvent\",\"AccessControllerEvent\":{\"name\":\"Ana\",\"cardNo\":\"1768\"}}";
+    const string Json = "{\"eventType\":\"AccessControllerEvent\"}";
     const string EventBody = "--MIME_boundary\r\nContent-Disposition: form-data; name=\"event_log\"\r\n\r\n" + Json +
         "\r\n--MIME_boundary\r\nContent-Disposition: form-data; name=\"Picture\"; filename=\"Picture.jpg\"\r\n" +
         "Content-Type: image/jpeg\r\ncontent-length: 2048\r\nContent-ID: pictureImage\r\n\r\npicture\r\n--MIME_boundary--\r\n";
@@ -28,7 +29,13 @@ public class ProgramTests
         probe.Stop();
         Console.SetOut(output);
         Task.Run(() => httpListener.Program.Main(new[] { prefix }));
-        while (!output.ToString().Contains("Listening")) Thread.Sleep(10);
+        while (!Output().Contains("Listening")) Thread.Sleep(10);
+    }
+
+    // Console.Out is the synchronized writer around output, and it locks itself while it writes.
+    string Output()
+    {
+        lock (Console.Out) return output.ToString();
     }
 
     HttpStatusCode Post(byte[] body, string boundary)
@@ -42,8 +49,8 @@ public class ProgramTests
     public void EventIsPrintedAndAnswered()
     {
         Assert.Equal(HttpStatusCode.OK, Post(Encoding.UTF8.GetBytes(EventBody), "MIME_boundary"));
-        Assert.Contains(Json, output.ToString());
-        Assert.Contains(" 2048", output.ToString());
+        Assert.Contains(Json, Output());
+        Assert.Contains(" 2048", Output());
     }
 
     [Fact]
@@ -52,11 +59,8 @@ public class ProgramTests
         byte[] file = new byte[3000];
         new Random(1).NextBytes(file);
         byte[] header = Encoding.ASCII.GetBytes("--XYZ\r\nContent-Disposition: form-data\r\nkey \"photo\"\r\nfilename \"photo.bin\"\r\n\r\n");
-        byte[] body = new byte[header.Length + file.Length];
-        header.CopyTo(body, 0);
-        file.CopyTo(body, header.Length);
 
-        Assert.Equal(HttpStatusCode.OK, Post(body, "XYZ"));
+        Assert.Equal(HttpStatusCode.OK, Post(header.Concat(file).ToArray(), "XYZ"));
         Assert.Equal(file, File.ReadAllBytes("photo.bin"));
         File.Delete("photo.bin");
     }
