@@ -32,6 +32,9 @@ public class MultipartParser
                 memstream.Write(System.Text.Encoding.Latin1.GetBytes(buffer, 0, count));
             }
             FileContents = memstream.ToArray();
+            //the contents end where the next boundary line starts, if one is sent
+            int end = System.Text.Encoding.Latin1.GetString(FileContents).IndexOf("\r\n" + Boundary, StringComparison.Ordinal);
+            if (end != -1) FileContents = FileContents.Take(end).ToArray();
             Success = true;
 
         }

@@ -51,6 +51,8 @@ public class ProgramTests
         Assert.Equal(HttpStatusCode.OK, Post(Encoding.UTF8.GetBytes(EventBody), "MIME_boundary"));
         Assert.Contains(Json, Output());
         Assert.Contains(" 2048", Output());
+        Assert.Equal(HttpStatusCode.OK, Post(Encoding.UTF8.GetBytes(EventBody.Replace("content-length: 2048", "Content-Length: 4096")), "MIME_boundary"));
+        Assert.Contains(" 4096", Output());
     }
 
     [Fact]
@@ -60,7 +62,7 @@ public class ProgramTests
         new Random(1).NextBytes(file);
         byte[] header = Encoding.ASCII.GetBytes("--XYZ\r\nContent-Disposition: form-data\r\nkey \"photo\"\r\nfilename \"photo.bin\"\r\n\r\n");
 
-        Assert.Equal(HttpStatusCode.OK, Post(header.Concat(file).ToArray(), "XYZ"));
+        Assert.Equal(HttpStatusCode.OK, Post(header.Concat(file).Concat(Encoding.ASCII.GetBytes("\r\n--XYZ--\r\n")).ToArray(), "XYZ"));
         Assert.Equal(file, File.ReadAllBytes("photo.bin"));
         File.Delete("photo.bin");
     }

@@ -40,9 +40,7 @@ namespace httpListener
             string startString = "content-length:";
             string endString = "Content-ID:";
 
-            // Case-sensitive search, so a header written "Content-Length:" is not found and 0
-            // comes back.
-            int startIndex = originalString.IndexOf(startString);
+            int startIndex = originalString.IndexOf(startString, StringComparison.OrdinalIgnoreCase);
             int endIndex = originalString.IndexOf(endString);
 
 
