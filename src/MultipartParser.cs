@@ -34,7 +34,7 @@ public class MultipartParser
             FileContents = memstream.ToArray();
             //the contents end where the next boundary line starts, if one is sent
             int end = FileContents.AsSpan().IndexOf(System.Text.Encoding.Latin1.GetBytes("\r\n" + Boundary));
-            if (end != -1) FileContents = FileContents.Take(end).ToArray();
+            if (end != -1) FileContents = FileContents[..end];
             Success = true;
 
         }
